@@ -2,6 +2,15 @@ namespace AsteriskClient {
     
     public partial class Form1 : System.Windows.Forms.Form {
         
+        private System.ComponentModel.IContainer components = null;
+
+        protected override void Dispose(bool disposing) {
+            if (disposing && (components != null)) {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
         private void InitializeComponent() {
             components = new System.ComponentModel.Container();
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(Form1));
@@ -436,5 +445,67 @@ namespace AsteriskClient {
             this.ResumeLayout(false);
             this.PerformLayout();
         }
+
+        private System.Windows.Forms.MenuStrip menuStrip1;
+        private System.Windows.Forms.ToolStripMenuItem fileToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem exitToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem hideToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem toolsToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem settingsToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem dialerToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem syncContactsToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem appStatsToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem importExportToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem importSettingsToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem exportSettingsToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem helpToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem aboutToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem viewLogsToolStripMenuItem;
+        private System.Windows.Forms.Panel panelExtViewer;
+        private System.Windows.Forms.Timer timerCheckExtStatus;
+        private System.Windows.Forms.Timer timerClosePopWindow;
+        private System.Windows.Forms.NotifyIcon notifyIcon1;
+        private System.ComponentModel.BackgroundWorker backgroundWorker2;
+        private System.Windows.Forms.TextBox textBoxCall;
+        private System.Windows.Forms.Label label1;
+        private System.Windows.Forms.Label LableExtNumber;
+        private System.Windows.Forms.ContextMenuStrip contextMenuStrip1;
+        private System.Windows.Forms.StatusStrip statusStrip1;
+        private System.Windows.Forms.ToolStripStatusLabel toolStripStatusLabel1;
+        private System.ComponentModel.BackgroundWorker backgroundWorkerReadContactsFromOutlook;
+        private System.Windows.Forms.Panel panelMainBottom;
+        private System.Windows.Forms.PictureBox buttonPlaceCall;
+        private System.Windows.Forms.TabControl tabControlMain;
+        private System.Windows.Forms.TabPage tabPageMonitor;
+        private System.Windows.Forms.Panel panelMonitorBackgroundHighlight;
+        private System.Windows.Forms.TabPage tabPageVoiceMail;
+        private System.Windows.Forms.Label labelVoicemailOld;
+        private System.Windows.Forms.Label labelVisualVoicemailComingSoon;
+        private System.Windows.Forms.Label labelVoicemailNew;
+        private System.Windows.Forms.TabPage tabPageCallHistory;
+        private System.Windows.Forms.Panel listViewCallHistoryRecords;
+        private System.Windows.Forms.Panel panelCallHistorySearch;
+        private System.Windows.Forms.Label labelSearch;
+        private System.Windows.Forms.CheckBox checkBoxCallHistoryFilterHasRecording;
+        private System.Windows.Forms.TextBox textBoxCallHistoryLiveSearch;
+        private System.Windows.Forms.Label labelSelectGroup;
+        private System.Windows.Forms.ComboBox comboBoxSelectGroup;
+        private System.ComponentModel.BackgroundWorker backgroundWorkerInitalize;
+        private System.Windows.Forms.Button buttonTransfer;
+        private System.ComponentModel.BackgroundWorker backgroundWorkerRefreshStatus;
+        private System.Windows.Forms.Button btnEndCall;
+        private System.Windows.Forms.Panel panelInstructionsForTransfer;
+        private System.Windows.Forms.Label labelInstructionsForTransfer;
+        private System.Windows.Forms.Panel panelActiveCallInfo;
+        private System.Windows.Forms.Label labelCallerCallTime;
+        private System.Windows.Forms.Label labelCallerIDNumber;
+        private System.Windows.Forms.Label labelCallerIDName;
+        private System.ComponentModel.BackgroundWorker backgroundWorkerGatherExtensionDetails;
+        private System.ComponentModel.BackgroundWorker backgroundWorkerGatherSpecificExtensionDetails;
+        private System.Windows.Forms.Timer timerSyncCallHistory;
+        private System.ComponentModel.BackgroundWorker backgroundWorkerGetCallHistory;
+        private System.Windows.Forms.Timer timerSendRecieveStatusUpdater;
+        private System.Windows.Forms.BindingSource bindingSource1;
+        private System.Windows.Forms.ToolStripMenuItem shrinkDatabaseToolStripMenuItem;
     }
 }
