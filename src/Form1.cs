@@ -92,20 +92,43 @@ namespace AsteriskClient
             // Rows start at index 1 because entry 0 is handled above.
             for (int i = 1; i < ListOfExtBuilders.Count; i++)
             {
+                // Handlers are subscribed while the row is still empty, that is once, so one click
+                // runs one handler however often the screen is redrawn.
+                if (ListOfExtBuilders[i].SingleExtPanel2.Controls.Count == 0)
+                {
+                    ListOfExtBuilders[i].LbStatus2.MouseEnter +=  new EventHandler(myActionButton2_MouseEnter);
+                    ListOfExtBuilders[i].LbStatus2.MouseLeave +=  new EventHandler(myActionButton2_MouseLeave);
+                    ListOfExtBuilders[i].picBox2.MouseEnter +=new EventHandler(myActionButton2_MouseEnter);
+                    ListOfExtBuilders[i].picBox2.MouseLeave +=new EventHandler(myActionButton2_MouseLeave);
+                    ListOfExtBuilders[i].BtnTransferToExtension.Click+=new EventHandler(BtnTransferToExtension_Click);
+                    ListOfExtBuilders[i].BtnTransferToExtensionVM.Click += new EventHandler(BtnTransferToExtensionVM_Click);
+                    ListOfExtBuilders[i].myCallButton2.Click += new EventHandler(myCallButton_Click);
+                    ListOfExtBuilders[i].myCallButton2.MouseEnter +=new EventHandler(myActionButton2_MouseEnter);
+                    ListOfExtBuilders[i].myCallButton2.MouseLeave +=new EventHandler(myActionButton2_MouseLeave);
+                    ListOfExtBuilders[i].myListenrButton2.Click += new EventHandler(myListenrButton_Click);
+                    ListOfExtBuilders[i].myListenrButton2.MouseEnter +=new EventHandler(myActionButton2_MouseEnter);
+                    ListOfExtBuilders[i].myListenrButton2.MouseLeave +=new EventHandler(myActionButton2_MouseLeave);
+                    ListOfExtBuilders[i].myWisperButton2.Click += new EventHandler(myWisperButton_Click);
+                    ListOfExtBuilders[i].myWisperButton2.MouseEnter +=new EventHandler(myActionButton2_MouseEnter);
+                    ListOfExtBuilders[i].myWisperButton2.MouseLeave +=new EventHandler(myActionButton2_MouseLeave);
+                    ListOfExtBuilders[i].myBardgeButton2.Click += new EventHandler(myBardgeButton_Click);
+                    ListOfExtBuilders[i].myBardgeButton2.MouseEnter +=new EventHandler(myActionButton2_MouseEnter);
+                    ListOfExtBuilders[i].myBardgeButton2.MouseLeave +=new EventHandler(myActionButton2_MouseLeave);
+                    ListOfExtBuilders[i].mySteelButton2.Click += new EventHandler(myStealButton_Click);
+                    ListOfExtBuilders[i].mySteelButton2.MouseEnter +=new EventHandler(myActionButton2_MouseEnter);
+                    ListOfExtBuilders[i].mySteelButton2.MouseLeave +=new EventHandler(myActionButton2_MouseLeave);
+                }
+
                 ListOfExtBuilders[i].SingleExtPanel2.Controls.Add(ListOfExtBuilders[i].LbextName2);
                 ListOfExtBuilders[i].SingleExtPanel2.Controls.Add(ListOfExtBuilders[i].picBox2);
                 ListOfExtBuilders[i].SingleExtPanel2.Controls.Add(ListOfExtBuilders[i].LbStatus2);
 
                 //Bring to front the text
                 ListOfExtBuilders[i].LbStatus2.BringToFront();
-                ListOfExtBuilders[i].LbStatus2.MouseEnter +=  new EventHandler(myActionButton2_MouseEnter);
-                ListOfExtBuilders[i].LbStatus2.MouseLeave +=  new EventHandler(myActionButton2_MouseLeave);
 
 
                 //Set Events
                 ListOfExtBuilders[i].picBox2.Tag = string.Format(" {0}", ListOfExtBuilders[i].Extension.extNumber);
-                ListOfExtBuilders[i].picBox2.MouseEnter +=new EventHandler(myActionButton2_MouseEnter);
-                ListOfExtBuilders[i].picBox2.MouseLeave +=new EventHandler(myActionButton2_MouseLeave);
 
 
                 //Set Location
@@ -114,15 +137,13 @@ namespace AsteriskClient
                 // The transfer buttons start hidden and share the row at y 30 with the action
                 // buttons. They overlap the call button region.
                 ListOfExtBuilders[i].BtnTransferToExtension.Location = new Point(65, 30);
-                ListOfExtBuilders[i].BtnTransferToExtension.Visible = false;
+                ListOfExtBuilders[i].BtnTransferToExtension.Visible = TransferButtonClicked;
                 ListOfExtBuilders[i].BtnTransferToExtension.Tag = string.Format(" {0}", ListOfExtBuilders[i].Extension.extNumber);
-                ListOfExtBuilders[i].BtnTransferToExtension.Click+=new EventHandler(BtnTransferToExtension_Click);
                 ListOfExtBuilders[i].SingleExtPanel2.Controls.Add(ListOfExtBuilders[i].BtnTransferToExtension);
 
                 ListOfExtBuilders[i].BtnTransferToExtensionVM.Location = new Point(125, 30);
-                ListOfExtBuilders[i].BtnTransferToExtensionVM.Visible = false;
+                ListOfExtBuilders[i].BtnTransferToExtensionVM.Visible = TransferButtonClicked;
                 ListOfExtBuilders[i].BtnTransferToExtensionVM.Tag = string.Format(" {0}", ListOfExtBuilders[i].Extension.extNumber);
-                ListOfExtBuilders[i].BtnTransferToExtensionVM.Click += new EventHandler(BtnTransferToExtensionVM_Click);
                 ListOfExtBuilders[i].SingleExtPanel2.Controls.Add(ListOfExtBuilders[i].BtnTransferToExtensionVM);
 
 
@@ -131,7 +152,6 @@ namespace AsteriskClient
                 // Action buttons are square and 25 px, placed every 25 px from x 75 to x 175.
                 int ButtonWidtHeigth = 25;
 
-                ListOfExtBuilders[i].myCallButton2.Click += new EventHandler(myCallButton_Click);
                 ListOfExtBuilders[i].myCallButton2.Image = Resources.PlaceCall;
                 ListOfExtBuilders[i].myCallButton2.SizeMode = PictureBoxSizeMode.StretchImage;
                 ListOfExtBuilders[i].myCallButton2.Tag = ListOfExtBuilders[i].Extension.extNumber;
@@ -141,8 +161,6 @@ namespace AsteriskClient
                 ListOfExtBuilders[i].myCallButton2.Width = ButtonWidtHeigth;
                 ListOfExtBuilders[i].myCallButton2.BringToFront();
                 ListOfExtBuilders[i].myCallButton2.Location = new Point(75, 30);
-                ListOfExtBuilders[i].myCallButton2.MouseEnter +=new EventHandler(myActionButton2_MouseEnter);
-                ListOfExtBuilders[i].myCallButton2.MouseLeave +=new EventHandler(myActionButton2_MouseLeave);
                 // This visibility is provisional. The status switch below sets it again for most
                 // statuses.
                 ListOfExtBuilders[i].myCallButton2.Visible = ListOfExtBuilders[i].Extension.CanCall;
@@ -150,7 +168,6 @@ namespace AsteriskClient
 
                 ListOfExtBuilders[i].SingleExtPanel2.Controls.Add(ListOfExtBuilders[i].myCallButton2);
 
-                ListOfExtBuilders[i].myListenrButton2.Click += new EventHandler(myListenrButton_Click);
                 ListOfExtBuilders[i].myListenrButton2.Image = Resources.ListenToCall;
                 ListOfExtBuilders[i].myListenrButton2.SizeMode = PictureBoxSizeMode.StretchImage;
                 ListOfExtBuilders[i].myListenrButton2.Tag = ListOfExtBuilders[i].Extension.extNumber;
@@ -160,13 +177,10 @@ namespace AsteriskClient
                 ListOfExtBuilders[i].myListenrButton2.Width = ButtonWidtHeigth;
                 ListOfExtBuilders[i].myListenrButton2.BringToFront();
                 ListOfExtBuilders[i].myListenrButton2.Location = new Point(100, 30);
-                ListOfExtBuilders[i].myListenrButton2.MouseEnter +=new EventHandler(myActionButton2_MouseEnter);
-                ListOfExtBuilders[i].myListenrButton2.MouseLeave +=new EventHandler(myActionButton2_MouseLeave);
                 ListOfExtBuilders[i].myListenrButton2.Visible = ListOfExtBuilders[i].Extension.CanListen;
 
                 ListOfExtBuilders[i].SingleExtPanel2.Controls.Add(ListOfExtBuilders[i].myListenrButton2);
 
-                ListOfExtBuilders[i].myWisperButton2.Click += new EventHandler(myWisperButton_Click);
                 ListOfExtBuilders[i].myWisperButton2.Image = Resources.Whisper;
                 ListOfExtBuilders[i].myWisperButton2.SizeMode = PictureBoxSizeMode.StretchImage;
                 ListOfExtBuilders[i].myWisperButton2.Tag = ListOfExtBuilders[i].Extension.extNumber;
@@ -176,12 +190,9 @@ namespace AsteriskClient
                 ListOfExtBuilders[i].myWisperButton2.Width = ButtonWidtHeigth;
                 ListOfExtBuilders[i].myWisperButton2.BringToFront();
                 ListOfExtBuilders[i].myWisperButton2.Location = new Point(125, 30);
-                ListOfExtBuilders[i].myWisperButton2.MouseEnter +=new EventHandler(myActionButton2_MouseEnter);
-                ListOfExtBuilders[i].myWisperButton2.MouseLeave +=new EventHandler(myActionButton2_MouseLeave);
                 ListOfExtBuilders[i].myWisperButton2.Visible = ListOfExtBuilders[i].Extension.CanWhisper;
                 ListOfExtBuilders[i].SingleExtPanel2.Controls.Add(ListOfExtBuilders[i].myWisperButton2);
 
-                ListOfExtBuilders[i].myBardgeButton2.Click += new EventHandler(myBardgeButton_Click);
                 ListOfExtBuilders[i].myBardgeButton2.Image = Resources.JoinCall;
                 ListOfExtBuilders[i].myBardgeButton2.SizeMode = PictureBoxSizeMode.StretchImage;
                 ListOfExtBuilders[i].myBardgeButton2.Tag = ListOfExtBuilders[i].Extension.extNumber;
@@ -191,12 +202,9 @@ namespace AsteriskClient
                 ListOfExtBuilders[i].myBardgeButton2.Width = ButtonWidtHeigth;
                 ListOfExtBuilders[i].myBardgeButton2.BringToFront();
                 ListOfExtBuilders[i].myBardgeButton2.Location = new Point(150, 30);
-                ListOfExtBuilders[i].myBardgeButton2.MouseEnter +=new EventHandler(myActionButton2_MouseEnter);
-                ListOfExtBuilders[i].myBardgeButton2.MouseLeave +=new EventHandler(myActionButton2_MouseLeave);
                 ListOfExtBuilders[i].myBardgeButton2.Visible = ListOfExtBuilders[i].Extension.CanBarge;
                 ListOfExtBuilders[i].SingleExtPanel2.Controls.Add(ListOfExtBuilders[i].myBardgeButton2);
 
-                ListOfExtBuilders[i].mySteelButton2.Click += new EventHandler(myStealButton_Click);
                 ListOfExtBuilders[i].mySteelButton2.Image = Resources.TakeCall;
                 ListOfExtBuilders[i].mySteelButton2.SizeMode = PictureBoxSizeMode.StretchImage;
                 ListOfExtBuilders[i].mySteelButton2.Tag = ListOfExtBuilders[i].Extension.extNumber;
@@ -206,8 +214,6 @@ namespace AsteriskClient
                 ListOfExtBuilders[i].mySteelButton2.Width = ButtonWidtHeigth;
                 ListOfExtBuilders[i].mySteelButton2.BringToFront();
                 ListOfExtBuilders[i].mySteelButton2.Location = new Point(175, 30);
-                ListOfExtBuilders[i].mySteelButton2.MouseEnter +=new EventHandler(myActionButton2_MouseEnter);
-                ListOfExtBuilders[i].mySteelButton2.MouseLeave +=new EventHandler(myActionButton2_MouseLeave);
                 ListOfExtBuilders[i].mySteelButton2.Visible = ListOfExtBuilders[i].Extension.CanSteal;
                 ListOfExtBuilders[i].SingleExtPanel2.Controls.Add(ListOfExtBuilders[i].mySteelButton2);
 
@@ -423,18 +429,17 @@ namespace AsteriskClient
 
         private void BtnTransferToExtensionVM_Click(object sender, EventArgs e)
         {
-
+            TransferCall("*" + ((Button)sender).Tag.ToString().Trim());
         }
 
         private void BtnTransferToExtension_Click(object sender, EventArgs e)
         {
-         
-
+            TransferCall(((Button)sender).Tag.ToString().Trim());
         }
 
         private void myStealButton_Click(object sender, EventArgs e)
         {
-
+            SuperviseCall((PictureBox)sender, "5558");
         }
         /// <summary>
         /// Writes to or removes from the per-user Run key, so it affects only the current Windows
@@ -446,9 +451,9 @@ namespace AsteriskClient
             {
                 string registryKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
                 Microsoft.Win32.RegistryKey key;
-                // OpenSubKey returns null if the key is missing, and the next line would then
-                // throw.
-                key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryKey, true);
+                // CreateSubKey opens the key for writing and creates it where it is missing, as on
+                // a fresh registry, so key is never null.
+                key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(registryKey);
                 // The value holds the current executable path. If the program is moved, the old
                 // path stays until this runs again.
                 key.SetValue(Form1.AppName, Application.ExecutablePath.ToString());
@@ -457,7 +462,7 @@ namespace AsteriskClient
             {
                 string registryKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
                 Microsoft.Win32.RegistryKey key;
-                key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryKey, true);
+                key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(registryKey);
                 // Passing false means no exception is thrown when the value is already absent.
                 key.DeleteValue(Form1.AppName, false);
             }
@@ -507,7 +512,7 @@ namespace AsteriskClient
                     {
                         for (int i = 0; i < outObject.responce.Count; i++)
                         {
-                            var predicate = new Predicate<myBuilder>(match => match.Extension.extNumber == outObject.responce[i].extension);
+                            var predicate = new Predicate<myBuilder>(match => match.Extension.extNumber.ToString() == outObject.responce[i].extn);
                             // FindIndex gives -1 when the reply names an extension not in the
                             // list. The indexer then throws, and the catch below ends processing
                             // of the remaining entries.
@@ -609,7 +614,11 @@ namespace AsteriskClient
 
         public void checkIfConnected()
         {
-
+            if (manager != null && !manager.IsConnected())
+            {
+                reconnectCount++;
+                LoginManager();
+            }
         }
     }
 }
