@@ -22,6 +22,7 @@ namespace AsteriskClient
         public Label LabelMouseOverButton2 = new Label();
         public PictureBox myHeaderClosePopup = new PictureBox();
         public bool extStatusHasChanged = false;
+        Size lastClientSize;
 
         static readonly XmlSerializer groupsSerializer = new XmlSerializer(typeof(List<ExtensionGroups>));
 
@@ -380,17 +381,23 @@ namespace AsteriskClient
                 this.Hide();
                 return;
             }
-            // The offsets are those of the designed 484 by 506 window.
-            int width = this.ClientSize.Width;
-            this.panelMainBottom.SetBounds(12, this.ClientSize.Height - this.statusStrip1.Height - 76, width - 47, 48);
-            this.textBoxCall.Width = this.panelMainBottom.Width - 58;
-            this.buttonPlaceCall.Left = this.textBoxCall.Right + 6;
-            this.tabControlMain.Size = new Size(width - 45, this.panelMainBottom.Top - 17 - this.tabControlMain.Top);
-            this.panelActiveCallInfo.Width = width - 51;
-            this.panelInstructionsForTransfer.Width = width - 42;
-            this.panelMonitorBackgroundHighlight.Size = this.tabPageMonitor.ClientSize - new Size(13, 13);
-            this.panelExtViewer.Size = this.panelMonitorBackgroundHighlight.Size - new Size(218, 43);
-            this.listViewCallHistoryRecords.Size = this.tabPageCallHistory.ClientSize - new Size(7, 80);
+            // The window's growth since the last resize goes to the widths of the tab control and
+            // panels and to the heights of the tab pages' panels; the dial box keeps to the bottom.
+            if (this.IsHandleCreated && !this.lastClientSize.IsEmpty)
+            {
+                Size change = this.ClientSize - this.lastClientSize;
+                foreach (Control control in new Control[] { this.panelMainBottom, this.textBoxCall, this.tabControlMain, this.panelActiveCallInfo, this.panelInstructionsForTransfer, this.panelMonitorBackgroundHighlight, this.panelExtViewer, this.listViewCallHistoryRecords })
+                {
+                    control.Width += change.Width;
+                }
+                foreach (Control control in new Control[] { this.tabControlMain, this.panelMonitorBackgroundHighlight, this.panelExtViewer, this.listViewCallHistoryRecords })
+                {
+                    control.Height += change.Height;
+                }
+                this.buttonPlaceCall.Left += change.Width;
+                this.panelMainBottom.Top += change.Height;
+            }
+            this.lastClientSize = this.ClientSize;
         }
 
         private void Form1_ResizeBegin(object sender, EventArgs e)

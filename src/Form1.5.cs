@@ -245,6 +245,8 @@ namespace AsteriskClient
             {
                 builder.BtnTransferToExtension.Visible = transferring;
                 builder.BtnTransferToExtensionVM.Visible = transferring;
+                builder.BtnTransferToExtension.BringToFront();
+                builder.BtnTransferToExtensionVM.BringToFront();
             }
         }
 
