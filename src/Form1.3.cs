@@ -249,6 +249,11 @@ namespace AsteriskClient
             }
         }
 
+        public static void ExportSettings(string fileName)
+        {
+            File.WriteAllText(fileName, SettingsFile.FromForm().ToXml());
+        }
+
         public bool ImportSettings(string fileName)
         {
             SettingsFile settings;
@@ -286,7 +291,7 @@ namespace AsteriskClient
                 dialog.FileName = "PhoneDeskSettings.xml";
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
-                    File.WriteAllText(dialog.FileName, SettingsFile.FromForm().ToXml());
+                    ExportSettings(dialog.FileName);
                 }
             }
         }

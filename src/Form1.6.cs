@@ -18,8 +18,8 @@ namespace AsteriskClient
     public partial class Form1 : Form
     {
         /// <summary>
-        /// The other party is the destination of an outgoing call and the caller of an incoming
-        /// one, whose name comes from its caller ID ("Name" &lt;number&gt;).
+        /// The other party is the destination of an outgoing call, named as in the group where it
+        /// is monitored, and the caller of an incoming one, named by its caller ID ("Name" &lt;number&gt;).
         /// </summary>
         static CallHistoryRecord ToCallHistoryRecord(ExtCallHistoryResults result, int localExtension)
         {
@@ -27,7 +27,8 @@ namespace AsteriskClient
             record.CallDirection = result.src == localExtension.ToString() ? "outgoing" : "incoming";
             Match callerId = Regex.Match(result.clid ?? "", "^\"?([^\"<]*)\"?\\s*<");
             record.CallerIDNumber = record.CallDirection == "outgoing" ? result.dst : result.src;
-            record.CallerIDName = record.CallDirection == "outgoing" || !callerId.Success ? record.CallerIDNumber : callerId.Groups[1].Value.Trim();
+            record.CallerIDName = record.CallDirection == "incoming" && callerId.Success ? callerId.Groups[1].Value.Trim()
+                : ListOfExtBuilders.Where(b => b.Extension.extNumber.ToString() == record.CallerIDNumber).Select(b => b.Extension.extName).FirstOrDefault() ?? record.CallerIDNumber;
             record.CallerIDDestination = result.dst;
             record.CallStartTime = DateTime.Parse(result.calldate, CultureInfo.InvariantCulture);
             record.CallDuration = TimeSpan.FromSeconds(result.duration);

@@ -102,7 +102,6 @@ namespace AsteriskClient.Tests
             }
             Form1.ListOfExtensionGroups = new List<ExtensionGroups> { group };
             Form1.SaveSettings();
-            Form1.ListOfExtensionGroups = new List<ExtensionGroups>();
             return group;
         }
 
@@ -113,14 +112,8 @@ namespace AsteriskClient.Tests
         {
             Form1 form = new Form1();
             form.Show();
-            BackgroundWorker_Wait(form, "backgroundWorkerInitalize");
+            Wait(form, "backgroundWorkerInitalize");
             return form;
-        }
-
-        static void BackgroundWorker_Wait(Form1 form, string worker)
-        {
-            System.ComponentModel.BackgroundWorker w = Get<System.ComponentModel.BackgroundWorker>(form, worker);
-            Pump(() => !w.IsBusy);
         }
 
         public static void Pump(Func<bool> until, int milliseconds = 15000)
@@ -158,25 +151,52 @@ namespace AsteriskClient.Tests
         }
 
         /// <summary>
-        /// Closes every message box that opens while it runs and returns their texts.
+        /// Answers every modal window that opens while the action runs.
         /// </summary>
-        public static List<string> CloseMessageBoxes(Action action)
+        public static void WhenShown(Action<Form> answer, Action action)
         {
-            List<string> texts = new List<string>();
             using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 })
             {
                 timer.Tick += (sender, e) =>
                 {
-                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
+                    foreach (Form window in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
                     {
-                        texts.Add(string.Join("\n", box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(box))));
-                        box.Close();
+                        answer(window);
                     }
                 };
                 timer.Start();
                 action();
             }
+        }
+
+        /// <summary>
+        /// Closes every message box that opens while the action runs and returns their texts.
+        /// </summary>
+        public static List<string> CloseMessageBoxes(Action action)
+        {
+            List<string> texts = new List<string>();
+            WhenShown(box =>
+            {
+                texts.Add(string.Join("\n", box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(box))));
+                box.Close();
+            }, action);
             return texts;
+        }
+
+        public static void Click(Control control)
+        {
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
+        }
+
+        public static void Menu(Form1 form, string handler)
+        {
+            Call(form, handler, form, EventArgs.Empty);
+        }
+
+        public static void Wait(Form1 form, string worker)
+        {
+            System.ComponentModel.BackgroundWorker w = Get<System.ComponentModel.BackgroundWorker>(form, worker);
+            Pump(() => !w.IsBusy);
         }
     }
 
