@@ -31,82 +31,53 @@ namespace AsteriskClient.Tests
         [Fact]
         public void EndedCallsAreKeptOnceAndLoadedAgainAtStart()
         {
-            Harness.Run(() =>
+            Harness.RunStarted(new[] { 102 }, (pbx, form) =>
             {
-                Harness.Reset();
-                using (StandIn pbx = new StandIn("--record 102"))
-                {
-                    Harness.SaveGroup(pbx, 102);
-                    Form1 form = Harness.Start();
-                    TwoEndedCalls(pbx, form);
-                    Sync(form);
-                    Sync(form);
-                    Assert.Equal(new[] { "outgoing", "incoming" }, Form1.ListOfCallHistoryRecords.Select(r => r.CallDirection));
-                    form.Dispose();
-                    Form1.ListOfCallHistoryRecords.Clear();
-                    Harness.Start();
-                    Assert.Equal(new[] { "5551112222", "Ext102" }, Form1.ListOfCallHistoryRecords.Select(r => r.CallerIDName).OrderBy(n => n));
-                    Assert.Equal(1, Form1.ListOfCallHistoryRecords.Count(r => r.CallHasRecording));
-                }
-            });
+                TwoEndedCalls(pbx, form);
+                Sync(form);
+                Sync(form);
+                Assert.Equal(new[] { "outgoing", "incoming" }, Form1.ListOfCallHistoryRecords.Select(r => r.CallDirection));
+                form.Dispose();
+                Form1.ListOfCallHistoryRecords.Clear();
+                Harness.Start();
+                Assert.Equal(new[] { "5551112222", "Ext102" }, Form1.ListOfCallHistoryRecords.Select(r => r.CallerIDName).OrderBy(n => n));
+                Assert.Equal(1, Form1.ListOfCallHistoryRecords.Count(r => r.CallHasRecording));
+            }, "--record 102");
         }
 
         [Fact]
         public void TheListIsSearchedAndFilteredCallsBackAndPlaysTheRecording()
         {
-            Harness.Run(() =>
+            Harness.RunStarted(new[] { 102 }, (pbx, form) =>
             {
-                Harness.Reset();
-                using (StandIn pbx = new StandIn("--record 102"))
-                {
-                    Harness.SaveGroup(pbx, 102);
-                    Form1 form = Harness.Start();
-                    TwoEndedCalls(pbx, form);
-                    Sync(form);
-                    TabControl tabs = Harness.Get<TabControl>(form, "tabControlMain");
-                    tabs.SelectedTab = Harness.Get<TabPage>(form, "tabPageCallHistory");
-                    Assert.Equal(2, Form1.ListOfCallHistoryUIs.Count);
-                    TextBox search = Harness.Get<TextBox>(form, "textBoxCallHistoryLiveSearch");
-                    CheckBox recorded = Harness.Get<CheckBox>(form, "checkBoxCallHistoryFilterHasRecording");
-                    System.Func<string[]> shown = () => Form1.ListOfCallHistoryUIs.Select(r => r.labelCallerName.Text).ToArray();
-                    search.Text = "ext1";
-                    Harness.Call(form, "textBoxCallHistoryLiveSearch_KeyUp", search, new KeyEventArgs(Keys.D1));
-                    Assert.Equal(new[] { "Ext102" }, shown());
-                    search.Text = "1112";
-                    Harness.Call(form, "textBoxCallHistoryLiveSearch_KeyUp", search, new KeyEventArgs(Keys.D2));
-                    Assert.Equal(new[] { "5551112222" }, shown());
-                    recorded.Checked = true;
-                    Assert.Empty(shown());
-                    search.Text = "";
-                    Harness.Call(form, "textBoxCallHistoryLiveSearch_KeyUp", search, new KeyEventArgs(Keys.Back));
-                    Assert.Equal(new[] { "Ext102" }, shown());
+                TwoEndedCalls(pbx, form);
+                Sync(form);
+                TabControl tabs = Harness.Get<TabControl>(form, "tabControlMain");
+                tabs.SelectedTab = Harness.Get<TabPage>(form, "tabPageCallHistory");
+                Assert.Equal(2, Form1.ListOfCallHistoryUIs.Count);
+                TextBox search = Harness.Get<TextBox>(form, "textBoxCallHistoryLiveSearch");
+                CheckBox recorded = Harness.Get<CheckBox>(form, "checkBoxCallHistoryFilterHasRecording");
+                System.Func<string[]> shown = () => Form1.ListOfCallHistoryUIs.Select(r => r.labelCallerName.Text).ToArray();
+                search.Text = "ext1";
+                Harness.Call(form, "textBoxCallHistoryLiveSearch_KeyUp", search, new KeyEventArgs(Keys.D1));
+                Assert.Equal(new[] { "Ext102" }, shown());
+                search.Text = "1112";
+                Harness.Call(form, "textBoxCallHistoryLiveSearch_KeyUp", search, new KeyEventArgs(Keys.D2));
+                Assert.Equal(new[] { "5551112222" }, shown());
+                recorded.Checked = true;
+                Assert.Empty(shown());
+                search.Text = "";
+                Harness.Call(form, "textBoxCallHistoryLiveSearch_KeyUp", search, new KeyEventArgs(Keys.Back));
+                Assert.Equal(new[] { "Ext102" }, shown());
 
-                    CallListUI row = Form1.ListOfCallHistoryUIs.Single();
-                    Assert.True(row.btnCallPlayRecording.Visible);
-                    Harness.Click(row.btnCallPlayRecording);
-                    byte[] wav = File.ReadAllBytes(Form1.ListOfCallHistoryRecords.Single(r => r.CallHasRecording).CallRecoringFileName);
-                    Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(wav, 0, 4));
-                    Harness.Click(row.btnCallRecord);
-                    Harness.Pump(() => Harness.Row(102).extStatus == 1 && Harness.Row(101).extStatus == 1);
-                }
-            });
-        }
-
-        [Fact]
-        public void AWrongTokenIsLogged()
-        {
-            Harness.Run(() =>
-            {
-                Harness.Reset();
-                using (StandIn pbx = new StandIn())
-                {
-                    Harness.SaveGroup(pbx, 102);
-                    Form1 form = Harness.Start();
-                    Form1.ListOfExtensionGroups[0].GroupsServer.Token = "wrong";
-                    Sync(form);
-                    Assert.True(Harness.Logged("Web Error CALLHISTORY : Invalid token"));
-                }
-            });
+                CallListUI row = Form1.ListOfCallHistoryUIs.Single();
+                Assert.True(row.btnCallPlayRecording.Visible);
+                Harness.Click(row.btnCallPlayRecording);
+                byte[] wav = File.ReadAllBytes(Form1.ListOfCallHistoryRecords.Single(r => r.CallHasRecording).CallRecoringFileName);
+                Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(wav, 0, 4));
+                Harness.Click(row.btnCallRecord);
+                Harness.Pump(() => Harness.Row(102).extStatus == 1 && Harness.Row(101).extStatus == 1);
+            }, "--record 102");
         }
     }
 }

@@ -15,111 +15,81 @@ namespace AsteriskClient.Tests
         [Fact]
         public void EnterInTheDialBoxRingsAContactsNumberAndAnEmptyBoxSendsNothing()
         {
-            Harness.Run(() =>
+            Harness.RunStarted(new[] { 102 }, (pbx, form) =>
             {
-                Harness.Reset();
-                using (StandIn pbx = new StandIn("--ring 30"))
-                {
-                    Harness.SaveGroup(pbx, 102);
-                    Form1 form = Harness.Start();
-                    TextBox dialBox = Harness.Get<TextBox>(form, "textBoxCall");
-                    Harness.Call(form, "textBoxCall_KeyDown", dialBox, new KeyEventArgs(Keys.Enter));
-                    Assert.False(Harness.Get<System.ComponentModel.BackgroundWorker>(form, "backgroundWorker2").IsBusy);
-                    dialBox.Text = "Alice Archer <102>";
-                    Harness.Call(form, "textBoxCall_KeyDown", dialBox, new KeyEventArgs(Keys.Enter));
-                    Harness.Pump(() => Harness.Row(102).extStatus == 8 && Harness.Row(101).extStatus == 1);
-                }
-            });
+                TextBox dialBox = Harness.Get<TextBox>(form, "textBoxCall");
+                Harness.Call(form, "textBoxCall_KeyDown", dialBox, new KeyEventArgs(Keys.Enter));
+                Assert.False(Harness.Get<System.ComponentModel.BackgroundWorker>(form, "backgroundWorker2").IsBusy);
+                dialBox.Text = "Alice Archer <102>";
+                Harness.Call(form, "textBoxCall_KeyDown", dialBox, new KeyEventArgs(Keys.Enter));
+                Harness.Pump(() => Harness.Row(102).extStatus == 8 && Harness.Row(101).extStatus == 1);
+            }, "--ring 30");
         }
 
         [Fact]
         public void ListenAndStealReachThePbxWithSpynumAfterRedraws()
         {
-            Harness.Run(() =>
+            Harness.RunStarted(new[] { 102, 103 }, (pbx, form) =>
             {
-                Harness.Reset();
-                using (StandIn pbx = new StandIn())
-                {
-                    Harness.SaveGroup(pbx, 102, 103);
-                    Form1 form = Harness.Start();
-                    pbx.Call("102", "103");
-                    Harness.Pump(() => Harness.Row(103).extStatus == 1);
-                    form.initalizeScreen();
-                    form.initalizeScreen();
-                    Harness.Click(Form1.ListOfExtBuilders[1].myListenrButton2);
-                    Harness.Pump(() => Harness.Row(101).extStatus == 1);
-                    Harness.Wait(form, "backgroundWorker2");
-                    Harness.Click(Form1.ListOfExtBuilders[1].mySteelButton2);
-                    Harness.Pump(() => Harness.Row(102).extStatus == 0 && Harness.Row(103).extStatus == 1 && Harness.Row(101).extStatus == 1);
-                }
+                pbx.Call("102", "103");
+                Harness.Pump(() => Harness.Row(103).extStatus == 1);
+                form.initalizeScreen();
+                form.initalizeScreen();
+                Harness.Click(Form1.ListOfExtBuilders[1].myListenrButton2);
+                Harness.Pump(() => Harness.Row(101).extStatus == 1);
+                Harness.Wait(form, "backgroundWorker2");
+                Harness.Click(Form1.ListOfExtBuilders[1].mySteelButton2);
+                Harness.Pump(() => Harness.Row(102).extStatus == 0 && Harness.Row(103).extStatus == 1 && Harness.Row(101).extStatus == 1);
             });
         }
 
         [Fact]
         public void TransferMovesTheOtherPartyToAnExtensionOrItsVoicemail()
         {
-            Harness.Run(() =>
+            Harness.RunStarted(new[] { 103 }, (pbx, form) =>
             {
-                Harness.Reset();
-                using (StandIn pbx = new StandIn())
-                {
-                    Harness.SaveGroup(pbx, 103);
-                    Form1 form = Harness.Start();
-                    myBuilder row = Form1.ListOfExtBuilders[1];
-                    pbx.Call("trunk/5551234567", "101");
-                    Harness.Pump(() => Harness.Row(101).OtherConnectedChannel.StartsWith("SIP/trunk-") && Button(form, "buttonTransfer").Visible);
-                    Button(form, "buttonTransfer").PerformClick();
-                    Assert.True(Harness.Get<Panel>(form, "panelInstructionsForTransfer").Visible && row.BtnTransferToExtension.Visible);
-                    row.BtnTransferToExtension.PerformClick();
-                    Assert.False(Form1.TransferButtonClicked || row.BtnTransferToExtension.Visible);
-                    Harness.Pump(() => Harness.Row(103).extStatus == 1 && Harness.Row(101).extStatus == 0);
+                myBuilder row = Form1.ListOfExtBuilders[1];
+                pbx.Call("trunk/5551234567", "101");
+                Harness.Pump(() => Harness.Row(101).OtherConnectedChannel.StartsWith("SIP/trunk-") && Button(form, "buttonTransfer").Visible);
+                Button(form, "buttonTransfer").PerformClick();
+                Assert.True(Harness.Get<Panel>(form, "panelInstructionsForTransfer").Visible && row.BtnTransferToExtension.Visible);
+                row.BtnTransferToExtension.PerformClick();
+                Assert.False(Form1.TransferButtonClicked || row.BtnTransferToExtension.Visible);
+                Harness.Pump(() => Harness.Row(103).extStatus == 1 && Harness.Row(101).extStatus == 0);
 
-                    pbx.Call("trunk/5557654321", "101");
-                    Harness.Pump(() => Harness.Row(101).OtherConnectedChannel.StartsWith("SIP/trunk-") && Button(form, "buttonTransfer").Visible);
-                    Button(form, "buttonTransfer").PerformClick();
-                    row.BtnTransferToExtensionVM.PerformClick();
-                    Harness.Pump(() => Harness.Row(101).extStatus == 0);
-                    Harness.Call(form, "backgroundWorkerGatherExtensionDetails_DoWork", null, null);
-                    Assert.Equal(1, Harness.Row(103).NumberOfNewVoiceMails);
-                }
+                pbx.Call("trunk/5557654321", "101");
+                Harness.Pump(() => Harness.Row(101).OtherConnectedChannel.StartsWith("SIP/trunk-") && Button(form, "buttonTransfer").Visible);
+                Button(form, "buttonTransfer").PerformClick();
+                row.BtnTransferToExtensionVM.PerformClick();
+                Harness.Pump(() => Harness.Row(101).extStatus == 0);
+                Harness.Call(form, "backgroundWorkerGatherExtensionDetails_DoWork", null, null);
+                Assert.Equal(1, Harness.Row(103).NumberOfNewVoiceMails);
             });
         }
 
         [Fact]
         public void EndHangsUpTheCallTheHeaderShows()
         {
-            Harness.Run(() =>
+            Harness.RunStarted(new[] { 102 }, (pbx, form) =>
             {
-                Harness.Reset();
-                using (StandIn pbx = new StandIn())
-                {
-                    Harness.SaveGroup(pbx, 102);
-                    Form1 form = Harness.Start();
-                    pbx.Call("trunk/5551234567", "101");
-                    Harness.Pump(() => Harness.Row(101).Channel != "" && Button(form, "btnEndCall").Visible);
-                    Harness.Pump(() => Harness.Get<Label>(form, "labelCallerIDNumber").Text == "5551234567");
-                    Button(form, "btnEndCall").PerformClick();
-                    Harness.Pump(() => Harness.Row(101).extStatus == 0 && !Button(form, "btnEndCall").Visible);
-                }
+                pbx.Call("trunk/5551234567", "101");
+                Harness.Pump(() => Harness.Row(101).Channel != "" && Button(form, "btnEndCall").Visible);
+                Harness.Pump(() => Harness.Get<Label>(form, "labelCallerIDNumber").Text == "5551234567");
+                Button(form, "btnEndCall").PerformClick();
+                Harness.Pump(() => Harness.Row(101).extStatus == 0 && !Button(form, "btnEndCall").Visible);
             });
         }
 
         [Fact]
         public void AnOutsideCallerIsAnIncomingChannelUntilItHangsUp()
         {
-            Harness.Run(() =>
+            Harness.RunStarted(new[] { 102 }, (pbx, form) =>
             {
-                Harness.Reset();
-                using (StandIn pbx = new StandIn("--ring 30"))
-                {
-                    Harness.SaveGroup(pbx, 102);
-                    Harness.Start();
-                    pbx.Call("trunk/5559990000", "102");
-                    Harness.Pump(() => Form1.ListOfIncomingChannels.Any(c => c.CallerIdNum == "5559990000" && c.ChannelStateDesc == "Up"));
-                    pbx.Send(new HangupAction { Channel = Form1.ListOfIncomingChannels.First(c => c.CallerIdNum == "5559990000").Channel });
-                    Harness.Pump(() => Form1.ListOfIncomingChannels.Count == 0);
-                }
-            });
+                pbx.Call("trunk/5559990000", "102");
+                Harness.Pump(() => Form1.ListOfIncomingChannels.Any(c => c.CallerIdNum == "5559990000" && c.ChannelStateDesc == "Up"));
+                pbx.Send(new HangupAction { Channel = Form1.ListOfIncomingChannels.First(c => c.CallerIdNum == "5559990000").Channel });
+                Harness.Pump(() => Form1.ListOfIncomingChannels.Count == 0);
+            }, "--ring 30");
         }
 
         [Fact]

@@ -106,6 +106,23 @@ namespace AsteriskClient.Tests
         }
 
         /// <summary>
+        /// Runs the body on the window thread against a new PBX stand-in, with the program started
+        /// on one saved group that monitors the given extensions.
+        /// </summary>
+        public static void RunStarted(int[] monitored, Action<StandIn, Form1> body, params string[] options)
+        {
+            Run(() =>
+            {
+                Reset();
+                using (StandIn pbx = new StandIn(options))
+                {
+                    SaveGroup(pbx, monitored);
+                    body(pbx, Start());
+                }
+            });
+        }
+
+        /// <summary>
         /// Starts the program's window as Main does and waits until its start has completed.
         /// </summary>
         public static Form1 Start()

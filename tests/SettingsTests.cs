@@ -39,57 +39,45 @@ namespace AsteriskClient.Tests
         [Fact]
         public void SettingsDialogChangesSurviveARestartAndCancelKeepsThem()
         {
-            Harness.Run(() =>
+            Harness.RunStarted(new[] { 102 }, (pbx, form) =>
             {
-                Harness.Reset();
-                using (StandIn pbx = new StandIn())
+                Harness.WhenShown(window =>
                 {
-                    Harness.SaveGroup(pbx, 102);
-                    Form1 form = Harness.Start();
-                    Harness.WhenShown(window =>
-                    {
-                        Harness.Get<TextBox[]>(window, "groupFields")[6].Text = "104";
-                        window.Controls.OfType<CheckBox>().First(c => (string)c.Tag == "ShowPopUpOnStatusChange").Checked = true;
-                        window.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
-                    }, () => Harness.Menu(form, "settingsToolStripMenuItem_Click"));
-                    Assert.Equal(104, Form1.ListOfExtBuilders[0].Extension.extNumber);
-                    Harness.WhenShown(window =>
-                    {
-                        Harness.Get<TextBox[]>(window, "groupFields")[6].Text = "105";
-                        window.Controls.OfType<Button>().First(b => b.Text == "Cancel").PerformClick();
-                    }, () => Harness.Menu(form, "settingsToolStripMenuItem_Click"));
-                    form.Dispose();
-                    new SettingsFile().Apply();
-                    Harness.Start();
-                    Assert.Equal(104, Form1.ListOfExtensionGroups[0].LocalExtension);
-                    Assert.True(Form1.ShowPopUpOnStatusChange);
-                }
+                    Harness.Get<TextBox[]>(window, "groupFields")[6].Text = "104";
+                    window.Controls.OfType<CheckBox>().First(c => (string)c.Tag == "ShowPopUpOnStatusChange").Checked = true;
+                    window.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
+                }, () => Harness.Menu(form, "settingsToolStripMenuItem_Click"));
+                Assert.Equal(104, Form1.ListOfExtBuilders[0].Extension.extNumber);
+                Harness.WhenShown(window =>
+                {
+                    Harness.Get<TextBox[]>(window, "groupFields")[6].Text = "105";
+                    window.Controls.OfType<Button>().First(b => b.Text == "Cancel").PerformClick();
+                }, () => Harness.Menu(form, "settingsToolStripMenuItem_Click"));
+                form.Dispose();
+                new SettingsFile().Apply();
+                Harness.Start();
+                Assert.Equal(104, Form1.ListOfExtensionGroups[0].LocalExtension);
+                Assert.True(Form1.ShowPopUpOnStatusChange);
             });
         }
 
         [Fact]
         public void ExportedSettingsImportAgainAndABadFileChangesNothing()
         {
-            Harness.Run(() =>
+            Harness.RunStarted(new[] { 102, 103 }, (pbx, form) =>
             {
-                Harness.Reset();
-                using (StandIn pbx = new StandIn())
-                {
-                    Harness.SaveGroup(pbx, 102, 103);
-                    Form1 form = Harness.Start();
-                    string file = Path.GetTempFileName();
-                    Form1.ExportSettings(file);
-                    Form1.ListOfExtensionGroups = new List<ExtensionGroups>();
-                    Assert.True(form.ImportSettings(file));
-                    Assert.Equal(new[] { 102, 103 }, Form1.ListOfExtensionGroups[0].Extensions.Select(x => x.extNumber));
-                    Assert.Equal(3, Form1.ListOfExtBuilders.Count);
+                string file = Path.GetTempFileName();
+                Form1.ExportSettings(file);
+                Form1.ListOfExtensionGroups = new List<ExtensionGroups>();
+                Assert.True(form.ImportSettings(file));
+                Assert.Equal(new[] { 102, 103 }, Form1.ListOfExtensionGroups[0].Extensions.Select(x => x.extNumber));
+                Assert.Equal(3, Form1.ListOfExtBuilders.Count);
 
-                    File.WriteAllText(file, "<not>settings");
-                    List<string> messages = Harness.CloseMessageBoxes(() => Assert.False(form.ImportSettings(file)));
-                    Assert.Single(messages);
-                    Assert.Equal("Desk", Form1.ListOfExtensionGroups[0].Name);
-                    Assert.True(Harness.Logged("Import Settings"));
-                }
+                File.WriteAllText(file, "<not>settings");
+                List<string> messages = Harness.CloseMessageBoxes(() => Assert.False(form.ImportSettings(file)));
+                Assert.Single(messages);
+                Assert.Equal("Desk", Form1.ListOfExtensionGroups[0].Name);
+                Assert.True(Harness.Logged("Import Settings"));
             });
         }
 

@@ -9,25 +9,19 @@ namespace AsteriskClient.Tests
         [Fact]
         public void TheDialerKeysAndCallRingTheNumberAndAnEmptyNumberSendsNothing()
         {
-            Harness.Run(() =>
+            Harness.RunStarted(new[] { 102 }, (pbx, form) =>
             {
-                Harness.Reset();
-                using (StandIn pbx = new StandIn("--ring 30"))
+                Harness.Menu(form, "dialerToolStripMenuItem_Click");
+                Dialer dialer = Application.OpenForms.OfType<Dialer>().Single();
+                System.Action<string> press = key => dialer.Controls.OfType<Button>().First(b => b.Text == key).PerformClick();
+                press("Call");
+                Assert.False(Harness.Get<System.ComponentModel.BackgroundWorker>(form, "backgroundWorker2").IsBusy);
+                foreach (string key in new[] { "1", "0", "3", "<", "2", "Call" })
                 {
-                    Harness.SaveGroup(pbx, 102);
-                    Form1 form = Harness.Start();
-                    Harness.Menu(form, "dialerToolStripMenuItem_Click");
-                    Dialer dialer = Application.OpenForms.OfType<Dialer>().Single();
-                    System.Action<string> press = key => dialer.Controls.OfType<Button>().First(b => b.Text == key).PerformClick();
-                    press("Call");
-                    Assert.False(Harness.Get<System.ComponentModel.BackgroundWorker>(form, "backgroundWorker2").IsBusy);
-                    foreach (string key in new[] { "1", "0", "3", "<", "2", "Call" })
-                    {
-                        press(key);
-                    }
-                    Harness.Pump(() => Harness.Row(102).extStatus == 8);
+                    press(key);
                 }
-            });
+                Harness.Pump(() => Harness.Row(102).extStatus == 8);
+            }, "--ring 30");
         }
 
         [Fact]
