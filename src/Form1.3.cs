@@ -50,9 +50,10 @@ namespace AsteriskClient
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             SQLiteConnection connection = new SQLiteConnection("data source=" + file);
             connection.Open();
-            new SQLiteCommand("CREATE TABLE IF NOT EXISTS settings (name TEXT PRIMARY KEY, value TEXT);" +
-                              "CREATE TABLE IF NOT EXISTS errorlog (id INTEGER PRIMARY KEY AUTOINCREMENT, message TEXT, timestamp INTEGER);" +
-                              "CREATE TABLE IF NOT EXISTS callhistory (uniqueid TEXT PRIMARY KEY, record TEXT);", connection).ExecuteNonQuery();
+            new SQLiteCommand(connectionString == connStringCallHistory
+                ? "CREATE TABLE IF NOT EXISTS callhistory (uniqueid TEXT PRIMARY KEY, record TEXT);"
+                : "CREATE TABLE IF NOT EXISTS settings (name TEXT PRIMARY KEY, value TEXT);" +
+                  "CREATE TABLE IF NOT EXISTS errorlog (id INTEGER PRIMARY KEY AUTOINCREMENT, message TEXT, timestamp INTEGER);", connection).ExecuteNonQuery();
             return connection;
         }
 
