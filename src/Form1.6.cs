@@ -112,7 +112,10 @@ namespace AsteriskClient
             }
         }
 
-        static Control Place(Control parent, Control control, int x, int y, int width, int height)
+        /// <summary>
+        /// Sets a control's bounds and adds it to its parent, for the windows laid out in code.
+        /// </summary>
+        internal static Control Place(Control parent, Control control, int x, int y, int width, int height)
         {
             control.SetBounds(x, y, width, height);
             parent.Controls.Add(control);

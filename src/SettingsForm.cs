@@ -38,14 +38,14 @@ namespace AsteriskClient
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
             this.ClientSize = new Size(640, 560);
 
-            Place(this.listBoxGroups, 10, 10, 150, 200);
+            Form1.Place(this, this.listBoxGroups, 10, 10, 150, 200);
             this.listBoxGroups.SelectedIndexChanged += (sender, e) => ShowGroup();
-            Place(new Button { Text = "Add" }, 10, 215, 70, 25).Click += (sender, e) =>
+            Form1.Place(this, new Button { Text = "Add" }, 10, 215, 70, 25).Click += (sender, e) =>
             {
                 this.Settings.Groups.Add(new ExtensionGroups { Name = "New group" });
                 FillGroups(this.Settings.Groups.Count - 1);
             };
-            Place(new Button { Text = "Remove" }, 90, 215, 70, 25).Click += (sender, e) =>
+            Form1.Place(this, new Button { Text = "Remove" }, 90, 215, 70, 25).Click += (sender, e) =>
             {
                 if (this.shownGroup != null)
                 {
@@ -58,8 +58,8 @@ namespace AsteriskClient
             string[] fieldLabels = { "Group name", "Server (host:port)", "AMI port", "AMI user", "AMI secret", "Context", "Local extension" };
             for (int i = 0; i < fieldLabels.Length; i++)
             {
-                Place(new Label { Text = fieldLabels[i] }, 175, 12 + 28 * i, 120, 20);
-                this.groupFields[i] = (TextBox)Place(new TextBox(), 300, 10 + 28 * i, 330, 22);
+                Form1.Place(this, new Label { Text = fieldLabels[i] }, 175, 12 + 28 * i, 120, 20);
+                this.groupFields[i] = (TextBox)Form1.Place(this, new TextBox(), 300, 10 + 28 * i, 330, 22);
             }
 
             this.gridExtensions.AutoGenerateColumns = false;
@@ -71,29 +71,22 @@ namespace AsteriskClient
             {
                 this.gridExtensions.Columns.Add(new DataGridViewCheckBoxColumn { DataPropertyName = property, HeaderText = property.Substring(3), Width = 60 });
             }
-            Place(this.gridExtensions, 10, 250, 620, 150);
+            Form1.Place(this, this.gridExtensions, 10, 250, 620, 150);
 
-            Place(new Label { Text = "URL to open" }, 10, 412, 80, 20);
-            Place(this.textBoxURL, 95, 410, 535, 22).Text = settings.URLtoOpen;
+            Form1.Place(this, new Label { Text = "URL to open" }, 10, 412, 80, 20);
+            Form1.Place(this, this.textBoxURL, 95, 410, 535, 22).Text = settings.URLtoOpen;
             for (int i = 0; i < OptionLabels.Length / 2; i++)
             {
-                CheckBox option = (CheckBox)Place(new CheckBox { Text = OptionLabels[2 * i + 1], Tag = OptionLabels[2 * i] }, 10 + 315 * (i % 2), 440 + 22 * (i / 2), 310, 20);
+                CheckBox option = (CheckBox)Form1.Place(this, new CheckBox { Text = OptionLabels[2 * i + 1], Tag = OptionLabels[2 * i] }, 10 + 315 * (i % 2), 440 + 22 * (i / 2), 310, 20);
                 option.Checked = (bool)typeof(SettingsFile).GetProperty(OptionLabels[2 * i]).GetValue(settings);
             }
 
-            Button ok = (Button)Place(new Button { Text = "OK", DialogResult = DialogResult.OK }, 470, 525, 75, 25);
-            Button cancel = (Button)Place(new Button { Text = "Cancel", DialogResult = DialogResult.Cancel }, 555, 525, 75, 25);
+            Button ok = (Button)Form1.Place(this, new Button { Text = "OK", DialogResult = DialogResult.OK }, 470, 525, 75, 25);
+            Button cancel = (Button)Form1.Place(this, new Button { Text = "Cancel", DialogResult = DialogResult.Cancel }, 555, 525, 75, 25);
             this.AcceptButton = ok;
             this.CancelButton = cancel;
             ok.Click += (sender, e) => SaveFields();
             FillGroups(0);
-        }
-
-        Control Place(Control control, int x, int y, int width, int height)
-        {
-            control.SetBounds(x, y, width, height);
-            this.Controls.Add(control);
-            return control;
         }
 
         void FillGroups(int selected)
