@@ -97,6 +97,12 @@ namespace AsteriskClient
                 channel.CallerIdNum = e.CallerIdNum;
                 channel.CallerIdName = e.CallerIdName;
             }
+            // A listed extension's channel is known from its first state, so End reaches a ringing call.
+            myBuilder builder = FindBuilder(e.Channel);
+            if (builder != null)
+            {
+                builder.Extension.Channel = e.Channel;
+            }
         }
 
         /// <summary>

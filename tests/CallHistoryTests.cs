@@ -16,7 +16,7 @@ namespace AsteriskClient.Tests
             foreach (string[] call in new[] { new[] { "101", "102" }, new[] { "trunk/5551112222", "101" } })
             {
                 pbx.Call(call[0], call[1]);
-                Harness.Pump(() => Harness.Row(101).Channel != "");
+                Harness.Pump(() => Harness.Row(101).OtherConnectedChannel != "");
                 pbx.Send(new HangupAction { Channel = Harness.Row(101).Channel });
                 Harness.Pump(() => Harness.Row(101).Channel == "");
             }

@@ -77,7 +77,12 @@ namespace AsteriskClient.Tests
                 Harness.Pump(() => Harness.Get<Label>(form, "labelCallerIDNumber").Text == "5551234567");
                 Button(form, "btnEndCall").PerformClick();
                 Harness.Pump(() => Harness.Row(101).extStatus == 0 && !Button(form, "btnEndCall").Visible);
-            });
+
+                form.PlaceCall("102");
+                Harness.Pump(() => Harness.Row(102).extStatus == 8 && Button(form, "btnEndCall").Visible);
+                Button(form, "btnEndCall").PerformClick();
+                Harness.Pump(() => Harness.Row(101).extStatus == 0 && Harness.Row(102).extStatus == 0);
+            }, "--ring 30");
         }
 
         [Fact]
