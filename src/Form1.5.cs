@@ -132,7 +132,7 @@ namespace AsteriskClient
                 {
                     try
                     {
-                        Process.Start(BuildAnswerUrl(numbers[1 - side]));
+                        OpenWithSystem(BuildAnswerUrl(numbers[1 - side]));
                     }
                     catch (Exception ee)
                     {
@@ -166,6 +166,21 @@ namespace AsteriskClient
                 number = number.Substring(1);
             }
             return URLtoOpen + number;
+        }
+
+        /// <summary>
+        /// Opens a URL or a file with the system's opener, which on Unix is xdg-open.
+        /// </summary>
+        public static void OpenWithSystem(string target)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                Process.Start("xdg-open", "\"" + target + "\"");
+            }
+            else
+            {
+                Process.Start(target);
+            }
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
@@ -166,7 +165,7 @@ namespace AsteriskClient
                 {
                     client.DownloadFile(string.Format("http://{0}/monitorapi/recording.php?uniqueid={1}", ListOfExtensionGroups[SelectedExtensionGroup].GroupsServer.ServerIP, record.CallUID), record.CallRecoringFileName);
                 }
-                Process.Start(record.CallRecoringFileName);
+                OpenWithSystem(record.CallRecoringFileName);
             }
             catch (Exception ee)
             {

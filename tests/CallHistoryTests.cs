@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -72,8 +73,24 @@ namespace AsteriskClient.Tests
 
                 CallListUI row = Form1.ListOfCallHistoryUIs.Single();
                 Assert.True(row.btnCallPlayRecording.Visible);
-                Harness.Click(row.btnCallPlayRecording);
-                byte[] wav = File.ReadAllBytes(Form1.ListOfCallHistoryRecords.Single(r => r.CallHasRecording).CallRecoringFileName);
+                string opener = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "phonedesk-opener-" + System.Guid.NewGuid().ToString("N"))).FullName;
+                string opened = Path.Combine(opener, "opened");
+                File.WriteAllText(Path.Combine(opener, "xdg-open"), "#!/bin/sh\necho \"$1\" > \"" + opened + "\"\n");
+                Process.Start("chmod", "+x \"" + Path.Combine(opener, "xdg-open") + "\"").WaitForExit();
+                string path = System.Environment.GetEnvironmentVariable("PATH");
+                System.Environment.SetEnvironmentVariable("PATH", opener + Path.PathSeparator + path);
+                try
+                {
+                    Harness.Click(row.btnCallPlayRecording);
+                    Harness.Pump(() => File.Exists(opened) && new FileInfo(opened).Length > 0);
+                }
+                finally
+                {
+                    System.Environment.SetEnvironmentVariable("PATH", path);
+                }
+                string file = Form1.ListOfCallHistoryRecords.Single(r => r.CallHasRecording).CallRecoringFileName;
+                Assert.Equal(file, File.ReadAllText(opened).Trim());
+                byte[] wav = File.ReadAllBytes(file);
                 Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(wav, 0, 4));
                 Harness.Click(row.btnCallRecord);
                 Harness.Pump(() => Harness.Row(102).extStatus == 1 && Harness.Row(101).extStatus == 1);
