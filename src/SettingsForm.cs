@@ -71,7 +71,16 @@ namespace AsteriskClient
             {
                 this.gridExtensions.Columns.Add(new DataGridViewCheckBoxColumn { DataPropertyName = property, HeaderText = property.Substring(3), Width = 60 });
             }
+            // Mono's DataGridView fails on its own new row, so a button adds the row to edit in place.
+            this.gridExtensions.AllowUserToAddRows = false;
             Form1.Place(this, this.gridExtensions, 10, 250, 620, 150);
+            Form1.Place(this, new Button { Text = "Add extension" }, 530, 215, 100, 25).Click += (sender, e) =>
+            {
+                if (this.shownGroup != null)
+                {
+                    ((BindingList<extension>)this.gridExtensions.DataSource).Add(new extension());
+                }
+            };
 
             Form1.Place(this, new Label { Text = "URL to open" }, 10, 412, 80, 20);
             Form1.Place(this, this.textBoxURL, 95, 410, 535, 22).Text = settings.URLtoOpen;

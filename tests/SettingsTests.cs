@@ -45,9 +45,14 @@ namespace AsteriskClient.Tests
                 {
                     Harness.Get<TextBox[]>(window, "groupFields")[6].Text = "104";
                     window.Controls.OfType<CheckBox>().First(c => (string)c.Tag == "ShowPopUpOnStatusChange").Checked = true;
+                    window.Controls.OfType<Button>().First(b => b.Text == "Add extension").PerformClick();
+                    DataGridViewCellCollection added = Harness.Get<DataGridView>(window, "gridExtensions").Rows[1].Cells;
+                    added[0].Value = "Reception";
+                    added[1].Value = 103;
+                    added[2].Value = true;
                     window.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
                 }, () => Harness.Menu(form, "settingsToolStripMenuItem_Click"));
-                Assert.Equal(104, Form1.ListOfExtBuilders[0].Extension.extNumber);
+                Assert.Equal(new[] { 104, 102, 103 }, Form1.ListOfExtBuilders.Select(b => b.Extension.extNumber));
                 Harness.WhenShown(window =>
                 {
                     Harness.Get<TextBox[]>(window, "groupFields")[6].Text = "105";
@@ -57,6 +62,8 @@ namespace AsteriskClient.Tests
                 new SettingsFile().Apply();
                 Harness.Start();
                 Assert.Equal(104, Form1.ListOfExtensionGroups[0].LocalExtension);
+                extension reception = Form1.ListOfExtensionGroups[0].Extensions.Last();
+                Assert.True(reception.extName == "Reception" && reception.extNumber == 103 && reception.CanCall && !reception.CanListen);
                 Assert.True(Form1.ShowPopUpOnStatusChange);
             });
         }
