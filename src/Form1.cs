@@ -92,9 +92,11 @@ namespace AsteriskClient
             // Rows start at index 1 because entry 0 is handled above.
             for (int i = 1; i < ListOfExtBuilders.Count; i++)
             {
-                // Handlers are subscribed while the row is still empty, that is once, so one click
-                // runs one handler however often the screen is redrawn.
-                if (ListOfExtBuilders[i].SingleExtPanel2.Controls.Count == 0)
+                // Handlers are subscribed, and the separator below added, while the row is still
+                // empty, that is once, so one click runs one handler however often the screen is
+                // redrawn.
+                bool newRow = ListOfExtBuilders[i].SingleExtPanel2.Controls.Count == 0;
+                if (newRow)
                 {
                     ListOfExtBuilders[i].LbStatus2.MouseEnter +=  new EventHandler(myActionButton2_MouseEnter);
                     ListOfExtBuilders[i].LbStatus2.MouseLeave +=  new EventHandler(myActionButton2_MouseLeave);
@@ -239,14 +241,17 @@ namespace AsteriskClient
                 ListOfExtBuilders[i].SingleExtPanel2.Controls.Add(ListOfExtBuilders[i].LabelTimeCounter2);
 
                 //Decorations
-                PictureBox SeperatingLineBox = new PictureBox();
-                SeperatingLineBox.Height = 2;
-                SeperatingLineBox.Width = 190;
-                SeperatingLineBox.BackColor = Color.Black;
-                // The separator at y 86 closes the row just below the timer line.
-                SeperatingLineBox.Location = new Point(5, 86);
-                SeperatingLineBox.BringToFront();
-                ListOfExtBuilders[i].SingleExtPanel2.Controls.Add(SeperatingLineBox);
+                if (newRow)
+                {
+                    PictureBox SeperatingLineBox = new PictureBox();
+                    SeperatingLineBox.Height = 2;
+                    SeperatingLineBox.Width = 190;
+                    SeperatingLineBox.BackColor = Color.Black;
+                    // The separator at y 86 closes the row just below the timer line.
+                    SeperatingLineBox.Location = new Point(5, 86);
+                    SeperatingLineBox.BringToFront();
+                    ListOfExtBuilders[i].SingleExtPanel2.Controls.Add(SeperatingLineBox);
+                }
 
                 //Finalizing
                 panelExtViewer.Controls.Add(ListOfExtBuilders[i].SingleExtPanel2);

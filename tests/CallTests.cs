@@ -33,8 +33,10 @@ namespace AsteriskClient.Tests
             {
                 pbx.Call("102", "103");
                 Harness.Pump(() => Harness.Row(103).extStatus == 1);
+                int controls = Form1.ListOfExtBuilders[1].SingleExtPanel2.Controls.Count;
                 form.initalizeScreen();
                 form.initalizeScreen();
+                Assert.Equal(controls, Form1.ListOfExtBuilders[1].SingleExtPanel2.Controls.Count);
                 Harness.Click(Form1.ListOfExtBuilders[1].myListenrButton2);
                 Harness.Pump(() => Harness.Row(101).extStatus == 1);
                 Harness.Wait(form, "backgroundWorker2");
