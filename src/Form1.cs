@@ -462,6 +462,7 @@ namespace AsteriskClient
                 // The value holds the current executable path. If the program is moved, the old
                 // path stays until this runs again.
                 key.SetValue(Form1.AppName, Application.ExecutablePath.ToString());
+                key.Close();
             }
             else
             {
@@ -470,6 +471,7 @@ namespace AsteriskClient
                 key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(registryKey);
                 // Passing false means no exception is thrown when the value is already absent.
                 key.DeleteValue(Form1.AppName, false);
+                key.Close();
             }
         }
 
@@ -506,6 +508,7 @@ namespace AsteriskClient
                 string res =
                     client.DownloadString(string.Format("http://{0}/monitorapi/status.php?extn={1}",
                                                         ListOfExtensionGroups[SelectedExtensionGroup].GroupsServer.ServerIP, ExtnString));
+                client.Dispose();
 
                 try
                 {
@@ -519,12 +522,13 @@ namespace AsteriskClient
                         {
                             var predicate = new Predicate<myBuilder>(match => match.Extension.extNumber.ToString() == outObject.responce[i].extn);
                             // FindIndex gives -1 when the reply names an extension not in the
-                            // list. The indexer then throws, and the catch below ends processing
-                            // of the remaining entries.
+                            // list, and that entry is skipped.
                             var res2 = ListOfExtBuilders.FindIndex(predicate);
+                            if (res2 < 0)
+                                continue;
                             int oldStatusColor = ListOfExtBuilders[res2].Extension.extStatus;
-                            // int.Parse throws on a non-numeric status, which also lands in the
-                            // catch and stops the loop.
+                            // int.Parse throws on a non-numeric status, which lands in the catch
+                            // and stops the loop.
                             ListOfExtBuilders[res2].Extension.extStatus = int.Parse(outObject.responce[i].status);
 
                             // Caller and start time are refreshed only for statuses 1, 2, 8 and
@@ -595,11 +599,12 @@ namespace AsteriskClient
 
                     }
                 }
-                catch (Exception ee)
+                catch (Exception)
                 {
-                    // The exception is discarded. A bad reply leaves statuses as they were after
-                    // the last processed entry.
-                    ee.ToString();
+                    // A bad reply leaves statuses as they were after the last processed entry. The
+                    // error goes on to the worker's completed handler, which logs it.
+                    Form1.SendRecieveRecievingData = false;
+                    throw;
                 }
                 Form1.SendRecieveRecievingData = false;
             }
