@@ -68,9 +68,16 @@ namespace AsteriskClient.Tests
             {
                 form.Dispose();
             }
-            if (Form1.manager != null && Form1.manager.IsConnected())
+            try
             {
-                Form1.manager.Logoff();
+                if (Form1.manager != null && Form1.manager.IsConnected())
+                {
+                    Form1.manager.Logoff();
+                }
+            }
+            catch (IOException)
+            {
+                // The test before has stopped its stand-in, and the connection has not seen it yet.
             }
             Form1.manager = null;
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Northwind Telephony");
