@@ -127,7 +127,7 @@ namespace AsteriskClient
         /// </summary>
         public void ShowCallHistory()
         {
-            this.listViewCallHistoryRecords.Controls.Clear();
+            this.panelCallHistoryRecords.Controls.Clear();
             ListOfCallHistoryUIs.Clear();
             string search = this.textBoxCallHistoryLiveSearch.Text.Trim();
             foreach (CallHistoryRecord record in ListOfCallHistoryRecords.OrderByDescending(r => r.CallStartTime)
@@ -135,7 +135,7 @@ namespace AsteriskClient
                 .Where(r => r.CallHasRecording || !this.checkBoxCallHistoryFilterHasRecording.Checked))
             {
                 CallListUI row = new CallListUI();
-                Place(this.listViewCallHistoryRecords, row.panelBackground, 0, 36 * ListOfCallHistoryUIs.Count, 400, 36);
+                Place(this.panelCallHistoryRecords, row.panelBackground, 0, 36 * ListOfCallHistoryUIs.Count, 400, 36);
                 Place(row.panelBackground, row.panelMain, 2, 2, 396, 32).BackColor = Color.White;
                 Place(row.panelMain, row.pictureBoxCallDirection, 4, 6, 20, 20);
                 Place(row.panelMain, row.labelCallerName, 28, 2, 130, 15).Text = record.CallerIDName;

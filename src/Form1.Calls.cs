@@ -191,13 +191,13 @@ namespace AsteriskClient
         {
             Match contact = Regex.Match(number, "<([^>]*)>");
             number = (contact.Success ? contact.Groups[1].Value : number).Trim();
-            if (number.Length == 0 || this.backgroundWorker2.IsBusy)
+            if (number.Length == 0 || this.backgroundWorkerPlaceCall.IsBusy)
             {
                 return;
             }
             this.MyPhoneCallVars.Clear();
             this.PhoneNumberToCall = number;
-            this.backgroundWorker2.RunWorkerAsync();
+            this.backgroundWorkerPlaceCall.RunWorkerAsync();
         }
 
         private void textBoxCall_KeyDown(object sender, KeyEventArgs e)
@@ -214,7 +214,7 @@ namespace AsteriskClient
             this.textBoxCall.Focus();
         }
 
-        private void button3_Click(object sender, EventArgs e)
+        private void buttonPlaceCall_Click(object sender, EventArgs e)
         {
             PlaceCall(this.textBoxCall.Text);
         }
@@ -237,10 +237,10 @@ namespace AsteriskClient
             this.MyPhoneCallVars.Clear();
             this.MyPhoneCallVars.Add("SPYNUM", button.Tag.ToString());
             this.PhoneNumberToCall = featureNumber;
-            this.backgroundWorker2.RunWorkerAsync();
+            this.backgroundWorkerPlaceCall.RunWorkerAsync();
         }
 
-        private void backgroundWorker2_DoWork(object sender, DoWorkEventArgs e)
+        private void backgroundWorkerPlaceCall_DoWork(object sender, DoWorkEventArgs e)
         {
             ExtensionGroups group = ListOfExtensionGroups[SelectedExtensionGroup];
             OriginateAction action = new OriginateAction();

@@ -91,7 +91,7 @@ namespace AsteriskClient
             SaveSettings();
         }
 
-        private void timer1_Tick(object sender, EventArgs e)
+        private void timerCheckExtStatus_Tick(object sender, EventArgs e)
         {
             checkIfConnected();
             if (!this.backgroundWorkerRefreshStatus.IsBusy)
@@ -168,10 +168,10 @@ namespace AsteriskClient
                 this.myHeaderClosePopup.Image = Resources.Close;
                 this.myHeaderClosePopup.SizeMode = PictureBoxSizeMode.Zoom;
                 this.myHeaderClosePopup.SetBounds(258, 4, 18, 18);
-                this.myHeaderClosePopup.Click += new EventHandler(timer2_Tick);
+                this.myHeaderClosePopup.Click += new EventHandler(timerClosePopWindow_Tick);
                 this.popupLabel = new Label();
                 this.popupLabel.SetBounds(8, 8, 246, 64);
-                this.popupLabel.Click += new EventHandler(timer2_Tick);
+                this.popupLabel.Click += new EventHandler(timerClosePopWindow_Tick);
                 this.popupWindow.Controls.Add(this.myHeaderClosePopup);
                 this.popupWindow.Controls.Add(this.popupLabel);
             }
@@ -181,7 +181,7 @@ namespace AsteriskClient
             this.timerClosePopWindow.Start();
         }
 
-        private void timer2_Tick(object sender, EventArgs e)
+        private void timerClosePopWindow_Tick(object sender, EventArgs e)
         {
             this.timerClosePopWindow.Stop();
             this.popupWindow.Hide();

@@ -342,7 +342,7 @@ namespace AsteriskClient
             MessageBox.Show(this, string.Format("{0}\nVersion {1}", AppName, AppVersion), "About");
         }
 
-        private void label1_Click(object sender, EventArgs e)
+        private void labelYourExtension_Click(object sender, EventArgs e)
         {
         }
 
@@ -392,11 +392,11 @@ namespace AsteriskClient
             if (this.IsHandleCreated && !this.lastClientSize.IsEmpty)
             {
                 Size change = this.ClientSize - this.lastClientSize;
-                foreach (Control control in new Control[] { this.panelMainBottom, this.textBoxCall, this.tabControlMain, this.panelActiveCallInfo, this.panelInstructionsForTransfer, this.panelMonitorBackgroundHighlight, this.panelExtViewer, this.listViewCallHistoryRecords })
+                foreach (Control control in new Control[] { this.panelMainBottom, this.textBoxCall, this.tabControlMain, this.panelActiveCallInfo, this.panelInstructionsForTransfer, this.panelMonitorBackgroundHighlight, this.panelExtViewer, this.panelCallHistoryRecords })
                 {
                     control.Width += change.Width;
                 }
-                foreach (Control control in new Control[] { this.tabControlMain, this.panelMonitorBackgroundHighlight, this.panelExtViewer, this.listViewCallHistoryRecords })
+                foreach (Control control in new Control[] { this.tabControlMain, this.panelMonitorBackgroundHighlight, this.panelExtViewer, this.panelCallHistoryRecords })
                 {
                     control.Height += change.Height;
                 }

@@ -14,7 +14,7 @@ namespace AsteriskClient
     {
         private void myListenrButton_Click(object sender, EventArgs e)
         {
-            label1.Focus();
+            labelYourExtension.Focus();
             myHeaderClosePopup.Focus();
             PictureBox pb = (PictureBox)sender;
             // Variables are cleared so a value from an earlier action is not sent with this call.
@@ -25,19 +25,19 @@ namespace AsteriskClient
             this.PhoneNumberToCall = "5555";
             // RunWorkerAsync throws InvalidOperationException if the worker is still busy with a
             // previous call.
-            this.backgroundWorker2.RunWorkerAsync();
+            this.backgroundWorkerPlaceCall.RunWorkerAsync();
         }
 
         private void myWisperButton_Click(object sender, EventArgs e)
         {
-            label1.Focus();
+            labelYourExtension.Focus();
             myHeaderClosePopup.Focus();
             PictureBox pb = (PictureBox)sender;
             this.MyPhoneCallVars.Clear();
             // This matches listen except for the number dialled.
             this.MyPhoneCallVars.Add("SPYNUM", pb.Tag.ToString());
             this.PhoneNumberToCall = "5556";
-            this.backgroundWorker2.RunWorkerAsync();
+            this.backgroundWorkerPlaceCall.RunWorkerAsync();
         }
 
         private void picBox2_Click(object sender, EventArgs e)

@@ -19,7 +19,7 @@ namespace AsteriskClient.Tests
             {
                 TextBox dialBox = Harness.Get<TextBox>(form, "textBoxCall");
                 Harness.Call(form, "textBoxCall_KeyDown", dialBox, new KeyEventArgs(Keys.Enter));
-                Assert.False(Harness.Get<System.ComponentModel.BackgroundWorker>(form, "backgroundWorker2").IsBusy);
+                Assert.False(Harness.Get<System.ComponentModel.BackgroundWorker>(form, "backgroundWorkerPlaceCall").IsBusy);
                 dialBox.Text = "Alice Archer <102>";
                 Harness.Call(form, "textBoxCall_KeyDown", dialBox, new KeyEventArgs(Keys.Enter));
                 Harness.Pump(() => Harness.Row(102).extStatus == 8 && Harness.Row(101).extStatus == 1);
@@ -39,7 +39,7 @@ namespace AsteriskClient.Tests
                 Assert.Equal(controls, Form1.ListOfExtBuilders[1].SingleExtPanel2.Controls.Count);
                 Harness.Click(Form1.ListOfExtBuilders[1].myListenrButton2);
                 Harness.Pump(() => Harness.Row(101).extStatus == 1);
-                Harness.Wait(form, "backgroundWorker2");
+                Harness.Wait(form, "backgroundWorkerPlaceCall");
                 Harness.Click(Form1.ListOfExtBuilders[1].mySteelButton2);
                 Harness.Pump(() => Harness.Row(102).extStatus == 0 && Harness.Row(103).extStatus == 1 && Harness.Row(101).extStatus == 1);
             });

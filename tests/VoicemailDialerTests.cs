@@ -15,7 +15,7 @@ namespace AsteriskClient.Tests
                 Dialer dialer = Application.OpenForms.OfType<Dialer>().Single();
                 System.Action<string> press = key => dialer.Controls.OfType<Button>().First(b => b.Text == key).PerformClick();
                 press("Call");
-                Assert.False(Harness.Get<System.ComponentModel.BackgroundWorker>(form, "backgroundWorker2").IsBusy);
+                Assert.False(Harness.Get<System.ComponentModel.BackgroundWorker>(form, "backgroundWorkerPlaceCall").IsBusy);
                 foreach (string key in new[] { "1", "0", "3", "<", "2", "Call" })
                 {
                     press(key);
