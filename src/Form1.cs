@@ -520,58 +520,57 @@ namespace AsteriskClient
                     {
                         for (int i = 0; i < outObject.responce.Count; i++)
                         {
-                            var predicate = new Predicate<myBuilder>(match => match.Extension.extNumber.ToString() == outObject.responce[i].extn);
                             // FindIndex gives -1 when the reply names an extension not in the
                             // list, and that entry is skipped.
-                            var res2 = ListOfExtBuilders.FindIndex(predicate);
-                            if (res2 < 0)
+                            var builderIndex = ListOfExtBuilders.FindIndex(match => match.Extension.extNumber.ToString() == outObject.responce[i].extn);
+                            if (builderIndex < 0)
                                 continue;
-                            int oldStatusColor = ListOfExtBuilders[res2].Extension.extStatus;
+                            int oldStatus = ListOfExtBuilders[builderIndex].Extension.extStatus;
                             // int.Parse throws on a non-numeric status, which lands in the catch
                             // and stops the loop.
-                            ListOfExtBuilders[res2].Extension.extStatus = int.Parse(outObject.responce[i].status);
+                            ListOfExtBuilders[builderIndex].Extension.extStatus = int.Parse(outObject.responce[i].status);
 
                             // Caller and start time are refreshed only for statuses 1, 2, 8 and
                             // 16. Any other status keeps the previous call details.
-                            if (ListOfExtBuilders[res2].Extension.extStatus == 1 || ListOfExtBuilders[res2].Extension.extStatus == 2 || ListOfExtBuilders[res2].Extension.extStatus == 8 || ListOfExtBuilders[res2].Extension.extStatus == 16)
+                            if (IsInCall(ListOfExtBuilders[builderIndex].Extension.extStatus))
                             {
                                 // Local zone offset, taken as local now minus UTC now. It includes
                                 // daylight saving in force at this moment.
-                                TimeSpan ext_gmt_offset = DateTime.Now - DateTime.UtcNow;
+                                TimeSpan localZoneOffset = DateTime.Now - DateTime.UtcNow;
                                 // Server clock skew: the header time minus local UTC now. If the
                                 // server runs 100 s ahead, this is +100 s and gets subtracted from
                                 // every call time below.
-                                TimeSpan start_gmt_offset = utcSecondsToDateTime(long.Parse(outObject.header.time)) - DateTime.UtcNow;
+                                TimeSpan serverClockSkew = utcSecondsToDateTime(long.Parse(outObject.header.time)) - DateTime.UtcNow;
                                 // This is the call start moved onto the local UTC clock. A server
                                 // call time of 1000 s past epoch with +100 s skew becomes 900 s
                                 // past epoch.
-                                DateTime gmt2cst = utcSecondsToDateTime(long.Parse(outObject.responce[i].time)).Subtract(start_gmt_offset);
+                                DateTime callStartUtc = utcSecondsToDateTime(long.Parse(outObject.responce[i].time)).Subtract(serverClockSkew);
 
                                 //Deside for direction and find cid name and number
                                 if (outObject.responce[i].direction == "out")
                                 {
-                                    ListOfExtBuilders[res2].Extension.AnsweredCIDName = "Dialed";
-                                    ListOfExtBuilders[res2].Extension.AnsweredCID = outObject.responce[i].to;
+                                    ListOfExtBuilders[builderIndex].Extension.AnsweredCIDName = "Dialed";
+                                    ListOfExtBuilders[builderIndex].Extension.AnsweredCID = outObject.responce[i].to;
                                 }
                                 else
                                 {
-                                    ListOfExtBuilders[res2].Extension.AnsweredCIDName = outObject.responce[i].callerid;
-                                    ListOfExtBuilders[res2].Extension.AnsweredCID = outObject.responce[i].from;
+                                    ListOfExtBuilders[builderIndex].Extension.AnsweredCIDName = outObject.responce[i].callerid;
+                                    ListOfExtBuilders[builderIndex].Extension.AnsweredCID = outObject.responce[i].from;
                                 }
 
                                 
                                 // Adds the local zone offset to get local wall time. With 900 s
                                 // past epoch and a local offset of +2 h, the result is 900 + 7200
                                 // = 8100 s past epoch.
-                                ListOfExtBuilders[res2].Extension.CallStartTime =
-                                    gmt2cst.AddSeconds(ext_gmt_offset.TotalSeconds);
+                                ListOfExtBuilders[builderIndex].Extension.CallStartTime =
+                                    callStartUtc.AddSeconds(localZoneOffset.TotalSeconds);
 
 
 
-                                ListOfExtBuilders[res2].CIDstring = string.Format("{0} | {1}",
-                                                                                  ListOfExtBuilders[res2].Extension
+                                ListOfExtBuilders[builderIndex].CIDstring = string.Format("{0} | {1}",
+                                                                                  ListOfExtBuilders[builderIndex].Extension
                                                                                       .AnsweredCIDName,
-                                                                                  ListOfExtBuilders[res2].Extension.
+                                                                                  ListOfExtBuilders[builderIndex].Extension.
                                                                                       AnsweredCID);
 
 
@@ -579,17 +578,17 @@ namespace AsteriskClient
                                 // than two characters shows "Ringing" instead of an empty " | "
                                 // string.
                                 if (outObject.responce[i].status == "8" &&
-                                    ListOfExtBuilders[res2].Extension.AnsweredCIDName.Length < 2 &&
-                                    ListOfExtBuilders[res2].Extension.AnsweredCID.Length < 2)
+                                    ListOfExtBuilders[builderIndex].Extension.AnsweredCIDName.Length < 2 &&
+                                    ListOfExtBuilders[builderIndex].Extension.AnsweredCID.Length < 2)
                                 {
-                                    ListOfExtBuilders[res2].CIDstring = string.Format("Ringing");
+                                    ListOfExtBuilders[builderIndex].CIDstring = string.Format("Ringing");
                                 }
                             }
 
                             // Only entries after index 0 raise the change flag. Entry 0 is the
                             // local extension, shown in the header rather than as a row.
-                            if (ListOfExtBuilders[res2].Extension.extStatus != oldStatusColor)
-                                if (res2 > 0)
+                            if (ListOfExtBuilders[builderIndex].Extension.extStatus != oldStatus)
+                                if (builderIndex > 0)
                                     extStatusHasChanged = true;
                         }
                     }
