@@ -424,7 +424,7 @@ namespace AsteriskClient
 
                 //Set Data
 
-                ListOfExtBuilders[i].LbextName2.Text = string.Format("{0}", ListOfExtBuilders[i].Extension.extName);
+                ListOfExtBuilders[i].LbextName2.Text = ListOfExtBuilders[i].Extension.extName;
                 ListOfExtBuilders[i].LbStatus2.Text = string.Format(" {0}", ListOfExtBuilders[i].Extension.extNumber);
                 
               
@@ -461,7 +461,7 @@ namespace AsteriskClient
                 key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(registryKey);
                 // The value holds the current executable path. If the program is moved, the old
                 // path stays until this runs again.
-                key.SetValue(Form1.AppName, Application.ExecutablePath.ToString());
+                key.SetValue(Form1.AppName, Application.ExecutablePath);
                 key.Close();
             }
             else
@@ -581,7 +581,7 @@ namespace AsteriskClient
                                     ListOfExtBuilders[builderIndex].Extension.AnsweredCIDName.Length < 2 &&
                                     ListOfExtBuilders[builderIndex].Extension.AnsweredCID.Length < 2)
                                 {
-                                    ListOfExtBuilders[builderIndex].CIDstring = string.Format("Ringing");
+                                    ListOfExtBuilders[builderIndex].CIDstring = "Ringing";
                                 }
                             }
 
@@ -616,8 +616,7 @@ namespace AsteriskClient
         /// </summary>
         public static DateTime utcSecondsToDateTime(long incomingSeconds)
         {
-            DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            return dt + TimeSpan.FromSeconds(incomingSeconds);
+            return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc) + TimeSpan.FromSeconds(incomingSeconds);
         }
 
 
